@@ -1,0 +1,16 @@
+using evremex_csharp_utils;
+using System.Threading.Tasks;
+
+namespace obtaza
+{
+    public enum ProjectMode
+    {
+        Real, Simulate
+    };
+
+    public interface IMetaModels
+    {
+        Task<UsecaseContext> getUsecaseContext(string knowledgeSpaceName, string collobarationName);
+        void setProjectMode(ProjectMode mode);
+    }
+}

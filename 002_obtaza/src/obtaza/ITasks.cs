@@ -1,0 +1,11 @@
+using fr_ixvitor_evremex_model;
+using System.Threading.Tasks;
+
+namespace obtaza
+{
+    public interface ITasks
+    {
+        Task<getTasksResponseTaskWithStatus[]> getTodoList(user user);
+        Task<bool> updateTask(task task, string userId, StatusType2 statusTask);
+    }
+}

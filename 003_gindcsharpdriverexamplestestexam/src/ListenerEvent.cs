@@ -1,0 +1,7 @@
+/// <summary>
+/// Holds the delegate used to report human-task status changes.
+/// </summary>
+public class ListenerEvent
+{
+    public delegate void OnTaskChanged(TaskStatus task);
+}

@@ -1,0 +1,19 @@
+using UnityEngine;
+
+public class PopupSphere : MonoBehaviour
+{
+    public Transform attach;
+    public DisplayPopup target;
+    public void Configure(DisplayPopup popup)
+    {
+        target = popup;
+        attach = popup.transform;
+        // The popup is placed one unit above the selected object, and keeps facing the main camera
+        // each frame.
+        transform.position = attach.transform.position + new Vector3(0, 1, 0);
+    }
+    void Update()
+    {
+        transform.LookAt(Camera.main.transform);
+    }
+}
