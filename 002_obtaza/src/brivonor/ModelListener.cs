@@ -3,10 +3,9 @@ using System.Net;
 using System.Text;
 using System;
 using System.Xml;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Threading;
-using evremex_csharp_utils;
-using evremex_csharp_model;
+using gind_csharp_utils;
 
 namespace brivonor
 {
@@ -86,7 +85,7 @@ namespace brivonor
                     new System.IO.StreamReader(requestStream, Encoding.UTF8))
 
                         received = sr.ReadToEnd();
-                    XmlElement body = XMLMarshaller.unmarshall<fr_ixvitor_evremex_model.Notify>((SOAPSender.ParseSoapMsgAndGetBody(received).OuterXml)).NotificationMessage[0].Message;
+                    XmlElement body = XMLMarshaller.unmarshall<fr_ixvitor_gind_model.Notify>((SOAPSender.ParseSoapMsgAndGetBody(received).OuterXml)).NotificationMessage[0].Message;
 
                     if (body.LocalName.Equals("addNodeEvent"))
                     {

@@ -1,5 +1,4 @@
 using fr_ixvitor_gind_model;
-using gind_csharp_model;
 using gind_csharp_utils;
 using System;
 using System.IO;

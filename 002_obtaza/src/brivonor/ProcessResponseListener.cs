@@ -2,10 +2,9 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Threading;
-using evremex_csharp_utils;
-using evremex_csharp_model;
+using gind_csharp_utils;
 
 namespace brivonor
 {

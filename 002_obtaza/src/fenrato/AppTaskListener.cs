@@ -2,9 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading;
-using fr_ixvitor_evremex_model;
-using evremex_csharp_model;
-using evremex_csharp_utils;
+using fr_ixvitor_gind_model;
+using gind_csharp_utils;
 
 namespace fenrato
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using obtaza;
 using System.Threading.Tasks;
 
@@ -14,7 +14,7 @@ namespace fenrato
         public IUsers driverUser { get; }
         public ITasks driverTask { get; }
 
-        public AppUser(fr_ixvitor_evremex_model.user user, IUsers driverUser, ITasks driverTask)
+        public AppUser(fr_ixvitor_gind_model.user user, IUsers driverUser, ITasks driverTask)
         {
             this.user = user;
             this.driverUser = driverUser;
@@ -100,7 +100,7 @@ namespace fenrato
             }
             return null;
         }
-        public void updateTask(AppTask task, fr_ixvitor_evremex_model.StatusType2 status)
+        public void updateTask(AppTask task, fr_ixvitor_gind_model.StatusType2 status)
         {
             driverTask.updateTask(task.getTask(), user.userId, status);
         }

@@ -1,5 +1,5 @@
 using System;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Collections.Generic;
 using System.Net.Http;
 using obtaza;

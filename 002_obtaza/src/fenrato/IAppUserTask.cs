@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Net.Http;
 using obtaza;
 using System.Threading.Tasks;

@@ -1,3 +1,5 @@
+using obtaza;
+
 namespace gind_csharp_driver_rest
 {
     public class FScoreStrategy : DetectionStrategy

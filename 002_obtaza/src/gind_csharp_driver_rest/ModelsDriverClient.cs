@@ -1,5 +1,5 @@
+using obtaza;
 using fr_ixvitor_gind_model;
-using gind_csharp_model;
 using gind_csharp_utils;
 using Newtonsoft.Json.Linq;
 using System;
@@ -335,7 +335,7 @@ namespace gind_csharp_driver_rest
         {
             HTTPClientUtil.setHTTPHeader(client, user);
 
-            HttpResponseMessage response = await client.DeleteAsync(rioda_address + "/generic-application/core/nodes/" + id);
+            HttpResponseMessage response = await client.DeleteAsync(rioda_address + "/generic-application/core/edges/" + id);
             //Receiving result
             string resultContent = await response.Content.ReadAsStringAsync();
             //Verify status code

@@ -1,3 +1,4 @@
+using obtaza;
 using fr_ixvitor_gind_model;
 using gind_csharp_utils;
 using System;

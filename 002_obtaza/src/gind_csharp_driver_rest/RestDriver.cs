@@ -1,3 +1,4 @@
+using obtaza;
 using fenrato;
 using gind_csharp_utils;
 using System;

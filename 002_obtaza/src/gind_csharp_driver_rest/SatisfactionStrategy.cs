@@ -1,4 +1,4 @@
-using gind_csharp_model;
+using obtaza;
 using gind_csharp_utils;
  
 using Newtonsoft.Json.Linq;

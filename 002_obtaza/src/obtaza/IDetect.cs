@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
-using fr_ixvitor_evremex_model;
-using evremex_csharp_utils;
+using fr_ixvitor_gind_model;
+using gind_csharp_utils;
 
 namespace obtaza
 {

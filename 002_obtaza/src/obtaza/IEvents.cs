@@ -1,5 +1,6 @@
+using gind_csharp_driver_rest;
 using System;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Threading.Tasks;
 
 namespace obtaza
@@ -7,7 +8,7 @@ namespace obtaza
 
     public enum Protocol
     {
-        WSN, TWITTER, JSON_Connector, UNDEFINED
+        WSN, TWITTER, JSON_Connector, REST, UNDEFINED
     };
 
     public interface IEvents

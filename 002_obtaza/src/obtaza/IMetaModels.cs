@@ -1,11 +1,11 @@
-using evremex_csharp_utils;
+using gind_csharp_utils;
 using System.Threading.Tasks;
 
 namespace obtaza
 {
     public enum ProjectMode
     {
-        Real, Simulate
+        Real, Simulate, Design
     };
 
     public interface IMetaModels

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Xml;
 
 namespace obtaza

@@ -1,6 +1,7 @@
-using fr_ixvitor_evremex_model;
+using gind_csharp_driver_rest;
+using fr_ixvitor_gind_model;
 using System.Threading.Tasks;
-using evremex_csharp_utils;
+using gind_csharp_utils;
 
 namespace obtaza
 {

@@ -1,4 +1,4 @@
-using fr_ixvitor_evremex_model;
+using fr_ixvitor_gind_model;
 using System.Threading.Tasks;
 
 namespace obtaza

@@ -1,3 +1,4 @@
+using gind_csharp_driver_rest;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
@@ -5,9 +6,8 @@ using System.Text;
 using System.Net;
 using System.Xml;
 using System.Collections.Generic;
-using evremex_csharp_utils;
-using evremex_csharp_model;
-using fr_ixvitor_evremex_model;
+using gind_csharp_utils;
+using fr_ixvitor_gind_model;
 
 namespace obtaza
 {
@@ -238,7 +238,7 @@ namespace obtaza
             };
             // The SOAP body is the same asyncRequest object, now holding the input data set above;
             // the custom headers carry the user node as {"user": ...} JSON.
-            XmlDocument response = await SOAPSender.send(XMLMarshaller.marshall(asyncRequest), endpointAddress, "http://www.ixvitor.evremex.fr/DefaultProcess/runASync", customheader);
+            XmlElement response = await SOAPSender.send(XMLMarshaller.marshall(asyncRequest), endpointAddress, "http://www.ixvitor.evremex.fr/DefaultProcess/runASync", customheader);
             result = XMLMarshaller.unmarshall<runASyncResponse>(response.OuterXml.ToString()).instanceId;
             return result;
         }

@@ -1,9 +1,9 @@
+using gind_csharp_driver_rest;
 using System;
 using System.Net.Http;
 using System.Text;
-using evremex_csharp_utils;
-using evremex_csharp_model;
-using fr_ixvitor_evremex_model;
+using gind_csharp_utils;
+using fr_ixvitor_gind_model;
 
 namespace obtaza
 {
