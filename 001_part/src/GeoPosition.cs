@@ -20,8 +20,8 @@ public class GeoPosition
     {
         // If parsing fails the field stays 0, so a bad string gives an empty position (see
         // IsEmpty) rather than an error.
-        decimal.TryParse(pos.longitude, out longitude);
-        decimal.TryParse(pos.latitude, out latitude);
+        decimal.TryParse(pos.longitude, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out longitude);
+        decimal.TryParse(pos.latitude, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out latitude);
     }
 
     /* <summary> Creates a position from latitude and longitude values </summary> */

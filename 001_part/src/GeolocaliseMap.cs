@@ -51,12 +51,11 @@ public class GeolocaliseMap : MonoBehaviour
     /* <summary> Call it before want to use functions of this class (may turn automatic) </summary> */
     public void Initialise()
     {
-        // Swaps '.' for ',' so decimal.TryParse reads the fraction under a comma-decimal culture;
-        // under a dot-decimal culture this makes parsing fail and the corner ends up 0,0.
-        geoStringNorthEast.latitude = geoStringNorthEast.latitude.Replace('.', ',');
-        geoStringNorthEast.longitude = geoStringNorthEast.longitude.Replace('.', ',');
-        geoStringSouthWest.latitude = geoStringSouthWest.latitude.Replace('.', ',');
-        geoStringSouthWest.longitude = geoStringSouthWest.longitude.Replace('.', ',');
+        // Swaps ',' for '.' so GeoPosition's culture-invariant parse reads the fraction either way.
+        geoStringNorthEast.latitude = geoStringNorthEast.latitude.Replace(',', '.');
+        geoStringNorthEast.longitude = geoStringNorthEast.longitude.Replace(',', '.');
+        geoStringSouthWest.latitude = geoStringSouthWest.latitude.Replace(',', '.');
+        geoStringSouthWest.longitude = geoStringSouthWest.longitude.Replace(',', '.');
 
         geoNorthEast = new GeoPosition(geoStringNorthEast);
         geoSouthWest = new GeoPosition(geoStringSouthWest);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using fr_emac_gind_model;
+using fr_ixvitor_gind_model;
 using System.Linq;
 using RIOModel;
 using System;

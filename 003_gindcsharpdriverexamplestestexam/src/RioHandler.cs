@@ -1,9 +1,7 @@
-using fr.emac.gind.commons.utils;
-using fr.emac.gind.commons.utils.@event;
-using fr.emac.gind.commons.utils.rest;
-using fr.emac.gind.commons.utils.util;
-using fr.emac.gind.models;
-using GeolocalisationMap;
+using gind_csharp_driver_rest;
+using obtaza;
+using gind_csharp_utils;
+using fr_ixvitor_gind_model;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -42,7 +40,7 @@ public class RioHandler
         // than the return before using geo_model or modelListener.
         var usecaseContext = await driver.metaModelDriver.getUsecaseContext(this.knowledgeSpaceName, this.collaborationName);
 
-        driver.metaModelDriver.setProjectMode(ProjectMode.DESIGN);
+        driver.metaModelDriver.setProjectMode(ProjectMode.Design);
 
         // Only instance nodes whose geolocation text holds 'itemView' are cached; the Get* readers
         // below see nothing else.
@@ -58,7 +56,7 @@ public class RioHandler
         modelListener.start();
         // The subscription points the server at this listener's address, so the listener must be
         // started first.
-        subscriptionId = await driver.modelDriver.subscribeOn(new XmlQualifiedName("allNodeAndEventTopic", "http://www.emac.gind.fr/EventType"), modelListener.callbackAddress);
+        subscriptionId = await driver.modelDriver.subscribeOn(new XmlQualifiedName("allNodeAndEventTopic", "http://www.ixvitor.gind.fr/EventType"), modelListener.callbackAddress);
         Callback?.Invoke(usecaseContext);
     }
 
@@ -141,7 +139,7 @@ public class RioHandler
     public async void GetObjective(Action<RIOModel.Objective[]> Callback)
     {
         // Asks the server each call and filters on CREATED on the server side.
-        node[] nodes = await driver.modelDriver.getNodesByTypesAndOrProperties(new XmlQualifiedName[] { new XmlQualifiedName("Objective", "http://fr.emac.gind/collaborative-model") }, null, statusType.CREATED);
+        node[] nodes = await driver.modelDriver.getNodesByTypesAndOrProperties(new XmlQualifiedName[] { new XmlQualifiedName("Objective", "http://fr.ixvitor.gind/collaborative-model") }, null, statusType.CREATED);
         UnityEngine.Debug.Log("Objective: " + nodes.Length);
         RIOModel.Objective[] actualities = new RIOModel.Objective[nodes.Length];
         for (int i = 0; i < nodes.Length; i++)
@@ -186,7 +184,7 @@ public class RioHandler
                         new property { name = "name", value = actuName},
                     },
                     id ="node-" + Util.generateUUID(),
-                    type = new XmlQualifiedName("Actuality", "http://fr.emac.gind/collaborative-model"),
+                    type = new XmlQualifiedName("Actuality", "http://fr.ixvitor.gind/collaborative-model"),
                     status = new[]{statusType.CREATED},
                 },
             }
@@ -216,10 +214,10 @@ public class RioHandler
         Console.WriteLine("\tDeploy process... ");
         genericModel process_model = process_result.genericModel;
 
-        node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.emac.gind/collaborative-model"), process_model);
+        node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.ixvitor.gind/collaborative-model"), process_model);
         // Only the first Process node is used; none in the model throws.
         node processNode = processNodes[0];
-        var tasks = GenericModelUtil.getNodesByType(new XmlQualifiedName("Task", "http://fr.emac.gind/collaborative-model"), process_model);
+        var tasks = GenericModelUtil.getNodesByType(new XmlQualifiedName("Task", "http://fr.ixvitor.gind/collaborative-model"), process_model);
         // Tasks are returned with geolocation copied from the objective's Actuality or
         // Potentiality, so they can be placed on the map.
         tasks = await AffectGeolocalisationToTasks(tasks);
@@ -229,7 +227,7 @@ public class RioHandler
     {
         Console.WriteLine("\tDeploy process... ");
 
-        node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.emac.gind/collaborative-model"), process_model);
+        node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.ixvitor.gind/collaborative-model"), process_model);
         node processNode = processNodes[0];
 
         var deployResult = await driver.processDriver.deploy(processNode);
@@ -298,7 +296,7 @@ public class RioHandler
         {
             // Only the first Created_By edge is read; tasks without one keep their own
             // geolocation.
-            nodeBrokenEdge[] createdBys = GenericModelUtil.getBrokenEdgesByType(new XmlQualifiedName("Created_By", "http://fr.emac.gind/collaborative-model"), task);
+            nodeBrokenEdge[] createdBys = GenericModelUtil.getBrokenEdgesByType(new XmlQualifiedName("Created_By", "http://fr.ixvitor.gind/collaborative-model"), task);
             if (createdBys.Length > 0)
             {
                 nodeBrokenEdge createdBy = createdBys[0];

@@ -1,5 +1,4 @@
-using fr.emac.gind.commons.utils;
-using GeolocalisationMap;
+using gind_csharp_utils;
 using RIOModel;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using fr_emac_gind_model;
+using fr_ixvitor_gind_model;
 using System.Linq;
 using RIOModel;
 using gind_csharp_utils;

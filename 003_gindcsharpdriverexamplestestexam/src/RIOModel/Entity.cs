@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using fr.ixvitor.gind.commons.utils;
+using gind_csharp_utils;
 using fr_ixvitor_gind_model;
 using UnityEngine;
 using gind_csharp_driver_rest;

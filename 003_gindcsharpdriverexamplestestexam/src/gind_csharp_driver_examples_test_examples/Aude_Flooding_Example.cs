@@ -8,6 +8,7 @@ using System.Xml;
 
 
 using gind_csharp_driver_rest;
+using obtaza;
 using fenrato;
 using brivonor;
 using gind_csharp_utils;
@@ -51,7 +52,7 @@ namespace gind_csharp_driver_examples_test_examples
             UsecaseContext usecaseContext = await driver.metaModelDriver.getUsecaseContext(getKnowledgeSpaceName(), getCollaborationName());
             Console.WriteLine("\tusecase loaded");
             // Real mode is set on the project before any queries, deduction or deployment.
-            driver.metaModelDriver.setProjectMode(ProjectMode.real);
+            driver.metaModelDriver.setProjectMode(ProjectMode.Real);
             Console.WriteLine("\treal mode set on project");
             Console.WriteLine("\tquery");
             fr_ixvitor_gind_model.genericModel geo_model = await driver.modelDriver.query("match (n:instance) where n.geolocation contains 'itemView' return n");

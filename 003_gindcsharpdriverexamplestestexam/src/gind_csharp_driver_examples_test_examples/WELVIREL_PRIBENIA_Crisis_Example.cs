@@ -1,10 +1,10 @@
 using gind_csharp_driver_examples_test_examples;
 using gind_csharp_driver_rest;
+using obtaza;
 using fenrato;
 using brivonor;
-using gind_csharp_model;
 using gind_csharp_utils;
-using fr_emac_gind_model;
+using fr_ixvitor_gind_model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -65,7 +65,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
         Console.WriteLine("\tusecase loaded");
 
         // set project on RealMode or TestMode or SimulationMode
-        driver.metaModelDriver.setProjectMode(ProjectMode.realMode);
+        driver.metaModelDriver.setProjectMode(ProjectMode.Real);
         Console.WriteLine("\treal mode set on project");
 
         // model manipulation
@@ -81,7 +81,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
                     {
                         id = "node-"+Util.generateUUID(),
                         status = new statusType[] { statusType.instance },
-                        type = new XmlQualifiedName("Potentiality", "http://fr.emac.gind/collaborative-model"),
+                        type = new XmlQualifiedName("Potentiality", "http://fr.ixvitor.gind/collaborative-model"),
                         property = new property[] {  new property(){name= "name", value="Risk_1"} }
                     }
                            }
@@ -91,7 +91,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
         Console.WriteLine("\ttest query");
         // Nodes or edges may come back null when nothing matches, hence the null checks when
         // printing the counts.
-        genericModel all_model = await driver.modelDriver.query("match (n:instance:`{http://fr.emac.gind/collaborative-model}Function`) return n");    // query model
+        genericModel all_model = await driver.modelDriver.query("match (n:instance:`{http://fr.ixvitor.gind/collaborative-model}Function`) return n");    // query model
 
         Console.WriteLine("\t=> nodes: "+(all_model.node !=null ? all_model.node.Length : 0)+" -  edges: "+(all_model.edge!=null ? all_model.edge.Length : 0));
         Console.WriteLine("\t=> query realized");
@@ -106,7 +106,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
 
         // Connect the model listener with the model service
         String subscriptionId = await driver.modelDriver.subscribeOn(
-            new XmlQualifiedName("allNodeAndEventTopic", "http://www.emac.gind.fr/EventType"), myModelListener.callbackAddress);
+            new XmlQualifiedName("allNodeAndEventTopic", "http://www.ixvitor.gind.fr/EventType"), myModelListener.callbackAddress);
 
 
         //Sensors mangement and events sending
@@ -155,7 +155,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
 
         // get all objectives
         node[] objectives = await driver.modelDriver.getNodesByTypesAndOrProperties(
-            new XmlQualifiedName[] { new XmlQualifiedName("Objective", "http://fr.emac.gind/collaborative-model") }, null, statusType.instance);
+            new XmlQualifiedName[] { new XmlQualifiedName("Objective", "http://fr.ixvitor.gind/collaborative-model") }, null, statusType.instance);
         // Dereferenced before the null check below, so a null result throws here rather than
         // skipping the process section.
         Console.WriteLine("\tobjectives: " + objectives.Length);
@@ -174,7 +174,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
             Console.WriteLine("\tDeploy process... ");
             genericModel process_model = process_result.genericModel;
             // retrieve process model refinement
-            node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.emac.gind/collaborative-model"), process_model);
+            node[] processNodes = GenericModelUtil.getNodesByType(new XmlQualifiedName("Process", "http://fr.ixvitor.gind/collaborative-model"), process_model);
             // Assumes the deduced model holds at least one Process node and deploys only the
             // first.
             node processNode = processNodes[0];
@@ -472,7 +472,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
         {
             if (action == Action.ADD || action == Action.REMOVE)
             {
-                if (node.type == new XmlQualifiedName("Objective", "http://fr.emac.gind/collaborative-model"))
+                if (node.type == new XmlQualifiedName("Objective", "http://fr.ixvitor.gind/collaborative-model"))
                 {
                     //Detect on process
                     if (processInstanceId != null)
