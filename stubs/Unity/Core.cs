@@ -205,7 +205,9 @@ namespace UnityEngine
     public static class Shader
     {
         public static int PropertyToID(string name) => name.GetHashCode();
-        public static void SetGlobalVector(int nameID, Vector3 value) { }
+        static readonly Dictionary<int, Vector3> globals = new();
+        public static void SetGlobalVector(int nameID, Vector3 value) => globals[nameID] = value;
+        public static Vector3 GetGlobalVector(string name) => globals.GetValueOrDefault(PropertyToID(name));
     }
 
     public static class Time

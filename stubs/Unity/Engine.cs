@@ -39,7 +39,7 @@ namespace UnityEngine
 
         public static void Post(Action action) => ctx.Post(_ => action(), null);
 
-        public static GameObject Prefab(string name) => new(name) { asset = true };
+        public static GameObject Prefab(string name, bool ui = false) => new(name, ui ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { asset = true };
 
         public static void Load(Action build)
         {
@@ -279,6 +279,7 @@ namespace UnityEngine
 
         public static void Clear()
         {
+            InContext(() => { foreach (var g in all.Where(g => g.transform.parent == null).ToArray()) Safe(() => Kill(g)); });
             all.Clear(); kills.Clear(); timers.Clear(); routines.Clear(); DG.Tweening.DOTween.tweens.Clear();
             lock (posts) posts.Clear();
             t = 0;
