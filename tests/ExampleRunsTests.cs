@@ -20,6 +20,22 @@ public class ExampleRunsTests
     public static IDisposable StartServer() => StubServer.Start(Path.Combine(Root, "stubs", "Server", "seed.json"), Path.Combine(Root, "unified_config.properties"));
 
     [Fact]
+    public async Task AudeFloodingExampleRunsInExampleAude()
+    {
+        using var server = StartServer();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+        start.ArgumentList.Add("aude");
+        using var example = Process.Start(start);
+        Task<string> errors = example.StandardError.ReadToEndAsync();
+        string output = await example.StandardOutput.ReadToEndAsync().WaitAsync(TimeSpan.FromMinutes(3));
+        await example.WaitForExitAsync();
+        Assert.True(output.Contains("Run result: True"), output + await errors);
+        Assert.Contains("divergenceIndice = 0.", output);
+        Assert.Equal(0, example.ExitCode);
+    }
+
+    [Fact]
     public async Task WelvirelCrisisExampleRunsToItsEnd()
     {
         using var server = StartServer();
