@@ -251,6 +251,7 @@ namespace UnityEngine
         static readonly Dictionary<string, string> values = new();
         public static void SetString(string key, string value) => values[key] = value;
         public static string GetString(string key, string defaultValue = "") => values.GetValueOrDefault(key, defaultValue);
+        public static void DeleteAll() => values.Clear();
     }
 
     public static class Application
