@@ -159,7 +159,6 @@ namespace UnityEngine
             Engine.Tick(c);
             return c;
         }
-        public void StopCoroutine(Coroutine routine) => routine.done = true;
     }
 
     public sealed class Coroutine

@@ -118,7 +118,6 @@ namespace fr_ixvitor_gind_model
     public class SubscribeResponse { public EndpointReferenceType SubscriptionReference; }
     public class NotificationMessageHolderType
     {
-        public XmlQualifiedName Topic;
         [XmlElement("Message")] public NotificationMessageHolderTypeMessage message;
         [XmlIgnore] public XmlElement Message { get => message?.Any; set => message = new NotificationMessageHolderTypeMessage { Any = value }; }
     }
