@@ -32,6 +32,7 @@ public class ExampleRunsTests
         await example.WaitForExitAsync();
         Assert.True(output.Contains("Run result: True"), output + await errors);
         Assert.Contains("divergenceIndice = 0.", output);
+        Assert.Contains("task achievedStatus   = achieved", output);
         Assert.Equal(0, example.ExitCode);
     }
 

@@ -167,6 +167,11 @@ public class NavigationViewMultiUserTests
         Near(1.4f, ys.Max(), 0.005f);
         Near(1.3f, ys.Min(), 0.005f);
         Assert.NotEqual(ys[^2], ys[^1]);
+        // It bobs around its place under its parent, and follows the parent when it moves.
+        Run("move Landmarks 1 0 0");
+        Frames(1);
+        Near(1.6f, beacon.position.x);
+        Run("move Landmarks 0 0 0");
 
         // Mask sets the global _MaskPosition to its position.
         Near(new Vector3(0, 1, 0), Shader.GetGlobalVector("_MaskPosition"));
@@ -192,7 +197,7 @@ public class NavigationViewMultiUserTests
         Run("deselect Landmarks/Pin");
         Assert.Null(GameObject.Find("PopupSphere(Clone)"));
 
-        // CompassAlignment (on the XR player's left hand): follows the map's rotation, then the map it is switched to.
+        // CompassAlignment (on the XR player's left hand): follows the map's world rotation, then the map it is switched to, also when their parent turns.
         var compass = T(Join().name + "/Rig/LeftHand/Compass");
         scene.AudeMap.transform.localEulerAngles = new Vector3(0, 30, 0);
         Frames(1);
@@ -201,6 +206,9 @@ public class NavigationViewMultiUserTests
         scene.SecondMap.transform.localEulerAngles = new Vector3(0, 70, 0);
         Frames(1);
         Near(70, compass.eulerAngles.y, 0.1f);
+        T("Table/Board/Maps").localEulerAngles = new Vector3(0, 45, 0);
+        Frames(1);
+        Near(115, compass.eulerAngles.y, 0.1f);
     }
 
     [Fact]

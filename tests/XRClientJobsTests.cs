@@ -164,14 +164,17 @@ public class XRClientJobsTests : IDisposable
         {
             Join();
             Assert.Contains("Sensors: 2", log.ToString());
-            // One marker per located node, from the prefab of its kind (the label keeps the prefab's name), named by MapEntity.SetType.
-            var expected = new Dictionary<string, string>
+            // One marker per located node, from the prefab of its kind (its colour), named by MapEntity.SetType and labelled with the node's name.
+            var r = scene.RioMap;
+            var expected = new Dictionary<string, (MapEntity, string)>
             {
-                ["Person-firemanPaul"] = "Fireman", ["Person-rescuerLea"] = "Rescuer", ["Community-Trebesinhabitants"] = "Community", ["Sensor-waterlevelsensor"] = "Sensor",
-                ["Actuality-FloodedroadD118"] = "Actuality", ["Actuality-AudeoverflowatTrebes"] = "Actuality", ["Potentiality-Bridgecollapse"] = "Potentiality",
-                ["Potentiality-Isolatedschool"] = "Potentiality", ["Potential-Floodzone"] = "PotentialWithRange", ["Good-Pumpingstation"] = "Good"
+                ["Person-firemanPaul"] = (r.fireman, "fireman Paul"), ["Person-rescuerLea"] = (r.rescuer, "rescuer Lea"), ["Community-Trebesinhabitants"] = (r.community, "Trebes inhabitants"),
+                ["Sensor-waterlevelsensor"] = (r.sensor, "water level sensor"), ["Actuality-FloodedroadD118"] = (r.actuality, "Flooded road D118"),
+                ["Actuality-AudeoverflowatTrebes"] = (r.actuality, "Aude overflow at Trebes"), ["Potentiality-Bridgecollapse"] = (r.potentials, "Bridge collapse"),
+                ["Potentiality-Isolatedschool"] = (r.potentials, "Isolated school"), ["Potential-Floodzone"] = (r.potentialsWithRange, "Flood zone"), ["Good-Pumpingstation"] = (r.good, "Pumping station")
             };
-            Assert.Equal(expected.OrderBy(x => x.Key), Markers().ToDictionary(m => m.name, m => m.GetComponentInChildren<Text>().text.Replace("(Clone)", "")).OrderBy(x => x.Key));
+            static Color Colour(MapEntity m) => m.GetComponentInChildren<MeshRenderer>().material.color;
+            Assert.Equal(expected.OrderBy(x => x.Key).Select(x => (x.Key, Colour(x.Value.Item1), x.Value.Item2)), Markers().OrderBy(m => m.name).Select(m => (m.name, Colour(m), m.GetComponentInChildren<Text>().text)));
 
             // Map positions (x, z) between the corners NE 43.40 N 2.70 E = (1000, 1000) and SW 43.00 N 2.20 E = (-1000, -1000).
             Vector2 At(string marker) { var p = Commands.Find("Table/Board/Maps/AudeMap/" + marker).transform.localPosition; return new(p.x, p.z); }
@@ -235,7 +238,8 @@ public class XRClientJobsTests : IDisposable
         Assert.Equal(1000, ((RectTransform)group).sizeDelta.x);
         Assert.Equal(1000, ((RectTransform)canvas.transform).sizeDelta.x);
 
-        // DeduceInterface lays the same chain out as one column.
+        // DeduceInterface lays the chain out as one column, in the order of the rows after a reorder.
+        Run($"click \"{List}/{Supply}/Up\"");
         var columns = new GameObject("Columns", typeof(RectTransform)).AddComponent<DeduceInterface>();
         columns.root = columns.transform;
         columns.prefabColumn = map.prefabCanvas.prefabColumn;
@@ -243,7 +247,7 @@ public class XRClientJobsTests : IDisposable
         bool done = false;
         columns.Deduce(scene.Interface.GetComponentInChildren<ObjectiveInterface>().GetObjectives(), () => done = true);
         Until(() => done);
-        Assert.Equal($"Task_{Evacuate} Task_{Contain} Task_{Secure} Task_{Supply}", Layout(Kids(columns.transform).Single()));
+        Assert.Equal($"Task_{Evacuate} Task_{Contain} Task_{Supply} Task_{Secure}", Layout(Kids(columns.transform).Single()));
     }
 
     [Fact]

@@ -31,8 +31,8 @@ public class LocalMonitoringExchangeListener : MonitoringExchangeListener
         Debug.Log("monitoring exchange received !!!");
         currentProcessProgression = mpipe;
         exchange exchange = mpipe.monitoringInstanceProgression.lastExchange.exchange;
-        // Only NOTIFICATION exchanges carry human-task data; other patterns are just logged.
-        if (exchange != null && exchange.pattern == PatternType.NOTIFICATION)
+        // Only INOUT exchanges carry human-task data; other patterns are just logged.
+        if (exchange != null && exchange.pattern == PatternType.INOUT)
         {
             // input list
             XmlElement humanTaskActivedXmlElement = SOAPSender.ParseSoapMsgAndGetBody(exchange.@in);

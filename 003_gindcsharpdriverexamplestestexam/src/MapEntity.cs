@@ -12,14 +12,13 @@ public abstract class MapEntity : MonoBehaviour
 
     public void SetType<T>(T val) where T : UnityNode {
         OnSetType<T>(val);
-        // This uses the GameObject's current name, read before it is renamed below, as the label
-        // text.
-        if (!string.IsNullOrEmpty(name))
+        // The label text is the node's own name.
+        if (!string.IsNullOrEmpty(val.name))
         {
             Text text = GetComponentInChildren<Text>();
             if (text != null)
             {
-                text.text = name;
+                text.text = val.name;
                 // The label is darkened by 0.2 per channel against the marker colour, for example
                 // 0.8 becomes 0.6.
                 text.color = GetComponentInChildren<MeshRenderer>().material.color + new Color(-0.2f, -0.2f, -0.2f);

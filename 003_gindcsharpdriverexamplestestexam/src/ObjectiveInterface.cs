@@ -45,10 +45,9 @@ public class ObjectiveInterface : MonoBehaviour
     }
 
     /// <summary>
-    /// The order follows the list as loaded, not the reordered UI rows. Throws if called before a
-    /// successful load.
+    /// The order follows the UI rows, as reordered. Throws if called before a successful load.
     /// </summary>
-    public Objective[] GetObjectives() { return objectives.ToArray(); }
+    public Objective[] GetObjectives() { return objectives.OrderBy(o => objectivesSpawned.FindIndex(ui => ui.Identifier == o.id)).ToArray(); }
 
 
     /// <summary>

@@ -6,12 +6,11 @@ public class CompassAlignment : MonoBehaviour
     [SerializeField] private Transform map;
     
     /// <summary>
-    /// Copies the map's local rotation as this object's world rotation, so the two only match while
-    /// the map's parent is unrotated.
+    /// Copies the map's world rotation as this object's world rotation.
     /// </summary>
     private void Update()
     {
-        transform.eulerAngles = map.localEulerAngles;
+        transform.eulerAngles = map.eulerAngles;
     }
 
     public void SwitchMapReference(Transform newMap)

@@ -8,8 +8,7 @@ public class LevitationTween : MonoBehaviour
     [SerializeField] private Ease ease;
 
     /// <summary>
-    /// Start position is local but DOMove works in world space, so the bob is around the world
-    /// point of the local coordinates when the object has a moved parent.
+    /// Bobs around the local start position, so the object follows its parent.
     /// </summary>
     private void Start()
     {
@@ -17,7 +16,7 @@ public class LevitationTween : MonoBehaviour
         target.y += height;
         
         // -1 loops with Yoyo makes the tween go up and back forever.
-        transform.DOMove(target, duration)
+        transform.DOLocalMove(target, duration)
             .SetEase(ease)
             .SetLoops(-1, LoopType.Yoyo);
     }

@@ -205,7 +205,7 @@ namespace stand_in
 
         void Record(Run run, string @in, string item)
         {
-            var x = new exchange { id = run.Id + "-exchange-" + (run.Exchanges.Count + 1), pattern = PatternType.NOTIFICATION, @in = @in, Item = item };
+            var x = new exchange { id = run.Id + "-exchange-" + (run.Exchanges.Count + 1), pattern = PatternType.INOUT, @in = @in, Item = item };
             run.Exchanges.Add(x);
             run.Last = new monitoringProcessInstanceProgressionEvent
             {

@@ -68,8 +68,8 @@ namespace DG.Tweening
 
     public static class ShortcutExtensions
     {
-        public static Tween DOMove(this Transform target, Vector3 endValue, float duration) =>
-            DOTween.To(target, () => target.position, v => target.position = v, endValue, duration);
+        public static Tween DOLocalMove(this Transform target, Vector3 endValue, float duration) =>
+            DOTween.To(target, () => target.localPosition, v => target.localPosition = v, endValue, duration);
 
         public static Tween DOLocalRotate(this Transform target, Vector3 endValue, float duration) =>
             DOTween.To(target, () => target.localEulerAngles, v => target.localEulerAngles = v, endValue, duration);
