@@ -187,6 +187,10 @@ public class NavigationViewMultiUserTests
         Run("deselect Landmarks/Info");
         Assert.Null(GameObject.Find("Popup(Clone)"));
         // DisplayPopup: hover opens a cube, select a sphere, 1 m above and facing the camera; exits close them.
+        // Another popup already open elsewhere stays as it is.
+        var pin = T("Landmarks/Pin").GetComponent<DisplayPopup>();
+        Object.Instantiate(pin.popupCubePrefab).name = "Other cube";
+        Object.Instantiate(pin.popupSpherePrefab).name = "Other sphere";
         Run("hover Landmarks/Pin");
         Near(new Vector3(-0.6f, 2.3f, 0), GameObject.Find("PopupCube(Clone)").transform.position);
         Run("unhover Landmarks/Pin", "select Landmarks/Pin");

@@ -29,6 +29,7 @@ public class ServerJobsTests : IDisposable
     static string Prop(node n, string name) => PropertyUtil.findPropertyByName(name, n.property).value;
     static async Task Until(Func<Task<bool>> ok) { for (int i = 0; i < 200 && !await ok(); i++) await Task.Delay(25); Assert.True(await ok()); }
     static Task Until(Func<bool> ok) => Until(() => Task.FromResult(ok()));
+    static async Task<System.Net.HttpStatusCode> Post(string url, string body) { using var http = new HttpClient(); return (await http.PostAsync(url, new StringContent(body))).StatusCode; }
 
     static async Task<RestDriver> Open(string space = Aude)
     {
@@ -114,6 +115,8 @@ public class ServerJobsTests : IDisposable
         Assert.Equal("Sandbag stock", Prop(all.node.Single(n => n.id == "sand\"bags"), "name"));
         Assert.Contains(all.edge, e => e.id == "protects_1");
         Assert.Equal(all.node.Length, (await m.reload()).node.Length);
+        await Assert.ThrowsAsync<Exception>(() => m.push(new genericModel { node = new[] { new node() } }));
+        Assert.Single((await m.query("match (n:instance) where n.name = 'Sandbag stock' or n.name = 'Pump #2 & hose' return n")).node);
 
         Assert.Equal(10, (await m.query("match (n:instance) where n.geolocation contains 'itemView' return n")).node.Length);
         Assert.Equal(4, (await m.query("match (n:instance:`" + QNameUtil.collab("Objective") + "`) return n")).node.Length);
@@ -145,6 +148,8 @@ public class ServerJobsTests : IDisposable
         {
             Assert.StartsWith(listener.callbackAddress, await m.subscribeOn(new XmlQualifiedName("allNodeAndEventTopic", "http://www.ixvitor.gind.fr/EventType"), listener.callbackAddress));
             await Assert.ThrowsAsync<Exception>(() => m.subscribeOn(new XmlQualifiedName("otherTopic", "http://www.ixvitor.gind.fr/EventType"), listener.callbackAddress));
+            // A body that is no notification gets an error, and the listener goes on.
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, await Post(listener.callbackAddress, "no notification"));
             var good = Node("good_2", "Good", "Sandbags");
             good.geolocation = new[] { new geolocation { Item = new circle { point = new point { latitude = 43.2m, longitude = 2.4m }, radius = 50 } } };
             var protects = new edge { id = "protects_1", type = T("Protects"), source = "good_2", target = "community_1" };
@@ -196,6 +201,7 @@ public class ServerJobsTests : IDisposable
         {
             Assert.True(await admin.login());
             Assert.Empty(await admin.refreshTodoList());
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, await Post(inbox.callbackAddress, JSONMarshaller.marshall(new toDo { userId = "operator", task = new task { taskId = "other" } })));
             using (var http = new HttpClient())
                 (await http.PostAsync(inbox.callbackAddress, new StringContent(JSONMarshaller.marshall(new toDo { userId = "admin", task = new task { taskId = "direct", name = "direct" } })))).EnsureSuccessStatusCode();
             Assert.NotNull(admin.findTaskById("direct"));
@@ -220,6 +226,8 @@ public class ServerJobsTests : IDisposable
         monitor.start(); responses.start();
         try
         {
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, await Post(monitor.callbackAddress, "no notification"));
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, await Post(responses.callbackAddress, "no response"));
             var (deployed, id, model) = await Run(d, responses.callbackAddress, "objective_1", "objective_3");
             var tasks = GenericModelUtil.getNodesByType(T("Task"), model);
             Assert.Equal(new[] { "Task_Evacuate the flooded road", "Task_Secure the bridge" }, tasks.Select(t => Prop(t, "name")));

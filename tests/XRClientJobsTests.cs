@@ -126,6 +126,11 @@ public class XRClientJobsTests : IDisposable
         Assert.False(On(Connect));
         Assert.Equal("aude", RioManager.Config.name);
         Assert.True(RioManager.Handler.modelListener.isReady());
+        // Reloading the use case moves the model events to a new listener on the same port.
+        var first = RioManager.Handler.modelListener;
+        RioManager.Handler.ReloadCurrentUseCase(null);
+        Until(() => RioManager.Handler.modelListener != first && RioManager.Handler.modelListener.isReady());
+        Assert.False(first.isReady());
 
         // Unloaded, then loaded again by name.
         scene.Rio.Disconnect();
@@ -196,6 +201,8 @@ public class XRClientJobsTests : IDisposable
             }
         }
         finally { CultureInfo.CurrentCulture = culture; }
+        // A potential located by a plain point keeps it.
+        Assert.NotNull(new RIOModel.Potential(new node { id = "p", type = new XmlQualifiedName("Potential", QNameUtil.COLLAB_NS), property = new property[0], geolocation = new[] { new geolocation { Item = new point { latitude = 43.2m, longitude = 2.4m } } } }).geodata);
     }
 
     [Fact]
@@ -271,6 +278,13 @@ public class XRClientJobsTests : IDisposable
         // Each achieved task took one padding slot off the task that follows it, and achieved panels hide themselves.
         Until(() => canvases.Select(c => Layout(Kids(c).Single())).SequenceEqual(new[] { "", "", "_", "_ _" }));
         Assert.Contains("process response received", log.ToString());
+
+        // Unloading the config hides the run's buttons and alert, also once its listeners have stopped.
+        var h = RioManager.Handler;
+        scene.Rio.Disconnect();
+        Until(() => h.processResponseListener == null);
+        Engine.Run(1.1f);
+        Assert.False(On(Rio + "ActualityButton") || On(Rio + "DeleteButton") || On(Rio + "PredictAlert"));
     }
 
     [Fact]

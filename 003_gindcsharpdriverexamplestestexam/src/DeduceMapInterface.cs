@@ -114,8 +114,8 @@ public class DeduceMapInterface : MonoBehaviour
                     }
                     else if (nodes.Exists(x=>x.target == tmp.source))
                     {
-                        // Single throws if the same target was recorded more than once.
-                        depth = nodes.Single(x=>x.target == tmp.source).depth +1;
+                        // A target recorded more than once (a join) follows its deepest record.
+                        depth = nodes.Where(x=>x.target == tmp.source).Max(x=>x.depth) +1;
                     }
 
                     if (IsTaskNode(tmp.target))

@@ -11,7 +11,7 @@ public class Display : MonoBehaviour
         // Each select spawns a fresh popup instance at the origin, and the exit handler destroys
         // it again.
         _myPref = Instantiate(popupPrefab, new Vector3(0, 0, 0), Quaternion.identity);
-        _popup = FindObjectOfType<Popup>();
+        _popup = _myPref.GetComponent<Popup>();
         _popup.enabled = true;
         _popup.Configure(this);
     }

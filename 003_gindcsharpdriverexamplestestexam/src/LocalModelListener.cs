@@ -34,8 +34,8 @@ public class LocalModelListener : ModelListener
     }
     public override void onAddNodeEvent(addNodeEvent response)
     {
-        // The task is not awaited, so any exception inside it is not seen by the caller.
-        detectCriticalDivergenceOnNodeAsync(response.node, Action.ADD);
+        // The task is not awaited; an exception inside it is logged.
+        detectCriticalDivergenceOnNodeAsync(response.node, Action.ADD).ContinueWith(t => Debug.LogException(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
     }
     public override void onRemoveEdgeEvent(removeEdgeEvent response)
     {

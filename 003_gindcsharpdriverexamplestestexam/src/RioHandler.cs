@@ -50,8 +50,8 @@ public class RioHandler
         // Cached snapshot: later model changes are not reflected until LoadUseCase runs again.
         geo_model = res;
 
-        // Fixed port 9997; a second load starts another listener on the same port without stopping
-        // the first.
+        // Fixed port 9997; a second load stops the first listener before starting another.
+        modelListener?.stop();
         modelListener = new LocalModelListener(9997, "modelEvents", driver);
         modelListener.start();
         // The subscription points the server at this listener's address, so the listener must be
@@ -280,12 +280,12 @@ public class RioHandler
             return;
         }
         // Polls once a second while the listener reports ready, and returns true once it stops
-        // being ready or is cleared by StopProcess.
+        // being ready, or false once it is cleared by StopProcess.
         while (processResponseListener != null && processResponseListener.isReady())
         {
             await Task.Delay(TimeSpan.FromSeconds(1));
         }
-        Callback?.Invoke(true);
+        Callback?.Invoke(processResponseListener != null);
 
     }
 
@@ -315,9 +315,10 @@ public class RioHandler
                     // query literal.
                     string escapedObjectiveId = objectiveId == null ? null : objectiveId.Replace("\\", "\\\\").Replace("\"", "\\\"");
                     genericModel ap_model = await driver.modelDriver.query("match (o:`" + QNameUtil.collab("Objective") + "` { modelNodeId: \"" + escapedObjectiveId + "\"} )-[c:`" + QNameUtil.collab("Concerns") + "`]->(ap) where ap:`" + QNameUtil.collab("Actuality") + "` or ap:`" + QNameUtil.collab("Potentiality") + "` return ap");
-                    // Takes the first matching Actuality or Potentiality; no match throws.
-                    node potentiality = ap_model.node[0];
-                    task.geolocation = potentiality.geolocation;
+                    // Takes the first matching Actuality or Potentiality; with no match the task
+                    // keeps its own geolocation.
+                    if (ap_model.node != null && ap_model.node.Length > 0)
+                        task.geolocation = ap_model.node[0].geolocation;
                 }
             }
         }

@@ -62,6 +62,9 @@ public class RioInterface : MonoBehaviour
     public void ClearConfigInterface() {
         SetObjectVisibility(deployButton, false);
         SetObjectVisibility(deduceButton, false);
+        SetObjectVisibility(deleteButton, false);
+        SetObjectVisibility(actualityButton, false);
+        SetObjectVisibility(predictAlert, false);
         deduceController?.Reset();
         objectiveController?.Reset();
     }

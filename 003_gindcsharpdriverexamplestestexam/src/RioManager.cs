@@ -87,8 +87,8 @@ public class RioManager : MonoBehaviour
 
     public void LoadByName(string configName)
     {
-        // The handler is replaced even when no config name matches, and the previous one is not
-        // exited.
+        // The handler is replaced even when no config name matches; the previous one is exited.
+        Handler?.Exit();
         Handler = new RioHandler(completeConfigPath);
 
         configName = configName.ToLower();
@@ -108,6 +108,7 @@ public class RioManager : MonoBehaviour
     }
     public void LoadByIndex(int id)
     {
+        Handler?.Exit();
         Handler = new RioHandler(completeConfigPath);
 
         // An out of range index still leaves a new Handler but keeps the old Config.

@@ -28,7 +28,6 @@ public class RioMap : MonoBehaviour
         map = RioManager.Config.map;
 
         map.gameObject.SetActive(true);
-        // Entities are destroyed but the list is not emptied, so it keeps growing across reloads.
         ClearMapEntity();
 
         LoadMapEntity();
@@ -41,6 +40,7 @@ public class RioMap : MonoBehaviour
         {
             Destroy(entity);
         }
+        spawnedEntities.Clear();
     }
 
     List<GameObject> spawnedEntities = new List<GameObject>();

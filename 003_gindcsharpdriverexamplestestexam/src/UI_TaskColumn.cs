@@ -116,6 +116,10 @@ public float Width { get => currentWidth;}
     }
     public void ClearTasks()
     {
+        // The padding slots are this column's own, so they go with the list.
+        for (int i = 0; i < emptyTaskCount; i++)
+            Destroy(ownedTasks[i].gameObject);
+        emptyTaskCount = 0;
         ownedTasks.Clear();
     }
 

@@ -23,11 +23,9 @@ public class DisplayPopup : MonoBehaviour
     }
     public void OnHoverEnter()
     {
-        // FindObjectOfType gets the first PopupCube in the scene, which is not certain to be the
-        // one just created.
         myPrefCube = Instantiate(popupCubePrefab, new Vector3(0f, 0f, 0f), Quaternion.identity);
 
-        popupCube = FindObjectOfType<PopupCube>();
+        popupCube = myPrefCube.GetComponent<PopupCube>();
         popupCube.enabled = true;
         popupCube.Configure(this);
     }
@@ -42,7 +40,7 @@ public class DisplayPopup : MonoBehaviour
     {
         myPrefSphere = Instantiate(popupSpherePrefab, new Vector3(0f, 0f, 0f), Quaternion.identity);
 
-        popupSphere = FindObjectOfType<PopupSphere>();
+        popupSphere = myPrefSphere.GetComponent<PopupSphere>();
         popupSphere.enabled = true;
         popupSphere.Configure(this);
     }

@@ -25,8 +25,8 @@ public class ManipXR : MonoBehaviour
     Vector3 _currentRotation;
     
     /// <summary>
-    /// Handlers are hooked once in Awake and never removed, while enable and disable only switch
-    /// the actions on and off.
+    /// Handlers are hooked once in Awake and removed at destroy, while enable and disable only
+    /// switch the actions on and off.
     /// </summary>
     private void Awake()
     {
@@ -47,6 +47,15 @@ public class ManipXR : MonoBehaviour
     {
         left.action.Disable();
         right.action.Disable();
+    }
+
+    private void OnDestroy()
+    {
+        left.action.performed -= Left;
+        left.action.canceled -= Left;
+
+        right.action.performed -= Right;
+        right.action.canceled -= Right;
     }
 
     void Start()

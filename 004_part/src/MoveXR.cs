@@ -29,6 +29,12 @@ public class MoveXR : MonoBehaviour
         move.action.Disable();
     }
 
+    private void OnDestroy()
+    {
+        move.action.performed -= Move;
+        move.action.canceled -= Move;
+    }
+
     void Start()
     {
     }

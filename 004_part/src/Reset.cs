@@ -30,6 +30,12 @@ public class Reset : MonoBehaviour
         menu.action.Disable();
     }
 
+    private void OnDestroy()
+    {
+        menu.action.performed -= Menu;
+        menu.action.canceled -= Menu;
+    }
+
     void Start()
     {
     }

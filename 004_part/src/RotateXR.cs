@@ -34,6 +34,12 @@ public class RotateXR : MonoBehaviour
         rotate.action.Disable();
     }
 
+    private void OnDestroy()
+    {
+        rotate.action.performed -= Rotate;
+        rotate.action.canceled -= Rotate;
+    }
+
     void Start()
     {
     }

@@ -33,6 +33,12 @@ public class ScaleXR : MonoBehaviour
         scale.action.Disable();
     }
 
+    private void OnDestroy()
+    {
+        scale.action.performed -= Scale;
+        scale.action.canceled -= Scale;
+    }
+
     void Start()
     {
     }

@@ -74,9 +74,10 @@ namespace brivonor
             // Note: The GetContext method blocks while waiting for a request.
             while (isStarted)
             {
+                HttpListenerContext context = null;
                 try
                 {
-                    HttpListenerContext context = listener.GetContext();
+                    context = listener.GetContext();
                     String data_text = null;
                     using (Stream receiveStream = context.Request.InputStream)
                     {
@@ -111,6 +112,17 @@ namespace brivonor
                     if (isStarted)
                     {
                         throw ex;
+                    }
+                }
+                catch (Exception e)
+                {
+                    // A request that can't be read or handled is answered with an error; the
+                    // listener goes on with the next one.
+                    Console.WriteLine(e.Message);
+                    if (context != null)
+                    {
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
                     }
                 }
             }

@@ -72,10 +72,11 @@ namespace brivonor
         {
             while (isStarted)
             {
+                HttpListenerContext ctx = null;
                 try
                 {
                     // Blocks until a connection is recieved
-                    HttpListenerContext ctx = listener.GetContext();
+                    ctx = listener.GetContext();
 
                     // read the request body
                     String received;
@@ -106,6 +107,17 @@ namespace brivonor
                     if (isStarted == true)
                     {
                         throw e;
+                    }
+                }
+                catch (Exception e)
+                {
+                    // A request that can't be read or handled is answered with an error; the
+                    // listener goes on with the next one.
+                    Console.WriteLine(e.Message);
+                    if (ctx != null)
+                    {
+                        ctx.Response.StatusCode = 500;
+                        ctx.Response.Close();
                     }
                 }
             }

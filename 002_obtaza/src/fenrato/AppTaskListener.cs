@@ -78,10 +78,11 @@ namespace fenrato
         {
             while (isStarted)
             {
+                HttpListenerContext ctx = null;
                 try
                 {
                     // Blocks until a connection is recieved
-                    HttpListenerContext ctx = listener.GetContext();
+                    ctx = listener.GetContext();
 
                     // read the request body
                     String received;
@@ -104,17 +105,16 @@ namespace fenrato
                         AppTask appTask = new AppTask(toDo.task, user);
                         user.addOrReplaceInTodoList(appTask);
                         this.onReceiveTask(appTask);
-
-                        toDoResponse taskResponse = new toDoResponse();
-                        taskResponse.received = true;
-                        var response = ctx.Response;
-                        var responseString = JSONMarshaller.marshall<toDoResponse>(taskResponse);
-                        var buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
-                        response.ContentLength64 = buffer.Length;
-                        System.IO.Stream output = response.OutputStream;
-                        output.Write(buffer, 0, buffer.Length);
-                        output.Close();
                     }
+                    toDoResponse taskResponse = new toDoResponse();
+                    taskResponse.received = true;
+                    var response = ctx.Response;
+                    var responseString = JSONMarshaller.marshall<toDoResponse>(taskResponse);
+                    var buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
+                    response.ContentLength64 = buffer.Length;
+                    System.IO.Stream output = response.OutputStream;
+                    output.Write(buffer, 0, buffer.Length);
+                    output.Close();
                 }
                 catch (HttpListenerException e)
                 {
@@ -123,6 +123,17 @@ namespace fenrato
                     if (isStarted == true)
                     {
                         throw e;
+                    }
+                }
+                catch (Exception e)
+                {
+                    // A request that can't be read or handled is answered with an error; the
+                    // listener goes on with the next one.
+                    Console.WriteLine(e.Message);
+                    if (ctx != null)
+                    {
+                        ctx.Response.StatusCode = 500;
+                        ctx.Response.Close();
                     }
                 }
             }

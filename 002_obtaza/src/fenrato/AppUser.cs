@@ -79,23 +79,29 @@ namespace fenrato
 
         public void addOrReplaceInTodoList(AppTask task)
         {
-            var oldTask = this.findTaskById(task.getId());
-            if (oldTask != null)
+            lock (this.todoList)
             {
-                this.todoList[this.todoList.FindIndex(t => t == oldTask)] = task;
-            }
-            else
-            {
-                this.todoList.Add(task);
+                var oldTask = this.findTaskById(task.getId());
+                if (oldTask != null)
+                {
+                    this.todoList[this.todoList.FindIndex(t => t == oldTask)] = task;
+                }
+                else
+                {
+                    this.todoList.Add(task);
+                }
             }
         }
         public AppTask findTaskById(string taskId)
         {
-            foreach (AppTask appTask in this.todoList)
+            lock (this.todoList)
             {
-                if (appTask.getId().Equals(taskId))
+                foreach (AppTask appTask in this.todoList)
                 {
-                    return appTask;
+                    if (appTask.getId().Equals(taskId))
+                    {
+                        return appTask;
+                    }
                 }
             }
             return null;

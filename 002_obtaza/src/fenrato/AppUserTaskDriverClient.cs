@@ -21,6 +21,7 @@ namespace fenrato
         public async Task<List<AppUser>> refreshUsers()
         {
             user[] driverUsers = await this.driverUsers.getUsers();
+            users.RemoveAll(u => Array.Find(driverUsers, d => d.userId == u.getId()) == null);
             foreach (user user in driverUsers)
             {
                 AppUser appUser = findUserById(user.userId);

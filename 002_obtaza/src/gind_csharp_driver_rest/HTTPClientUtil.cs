@@ -17,6 +17,7 @@ namespace gind_csharp_driver_rest
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", user.getToken());
 
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            client.DefaultRequestHeaders.Remove("User-Agent");
             client.DefaultRequestHeaders.Add("User-Agent", "Gind");
         }
     }

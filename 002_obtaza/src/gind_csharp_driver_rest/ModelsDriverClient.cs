@@ -15,7 +15,7 @@ namespace gind_csharp_driver_rest
     public class ModelsDriverClient : IModels
     {
 
-        private static readonly HttpClient client = new HttpClient();
+        private readonly HttpClient client = new HttpClient();
 
         private string rioda_address;
         private string governance_address;
@@ -86,7 +86,7 @@ namespace gind_csharp_driver_rest
             return nodes;
         }
 
-        public async void push(genericModel model)
+        public async Task push(genericModel model)
         {
             synchronizeRequest syncRequest = new synchronizeRequest();
             syncRequest.extractionStatus = statusType.Item;
@@ -198,7 +198,7 @@ namespace gind_csharp_driver_rest
         public async Task<genericModel> query(string cypherQuery)
         {
             HTTPClientUtil.setHTTPHeader(client, user);
-            HttpResponseMessage response = await client.GetAsync(rioda_address + "/generic-application/models/query?query=" + cypherQuery);
+            HttpResponseMessage response = await client.GetAsync(rioda_address + "/generic-application/models/query?query=" + Uri.EscapeDataString(cypherQuery));
 
             String resultContent = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != HttpStatusCode.OK)
@@ -251,7 +251,7 @@ namespace gind_csharp_driver_rest
             {
                 //Take the reference that starts with the callback address
                 string responseXml = response.OuterXml.ToString();
-                Regex referenceRegex = new Regex(callbackAddress + "([^<]*)<");
+                Regex referenceRegex = new Regex(Regex.Escape(callbackAddress) + "([^<]*)<");
                 Match referenceMatch = referenceRegex.Match(responseXml);
                 if (referenceMatch.Success)
                 {

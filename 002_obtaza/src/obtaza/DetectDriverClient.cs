@@ -10,7 +10,7 @@ namespace obtaza
 {
     public class DetectDriverClient : IDetect
     {
-        private static readonly HttpClient client = new HttpClient();
+        private readonly HttpClient client = new HttpClient();
         private string address;
         private SystemUser user;
 

@@ -12,7 +12,7 @@ namespace obtaza
 {
     public class EventsDriverClient : IEvents
     {
-        private static readonly HttpClient client = new HttpClient();
+        private readonly HttpClient client = new HttpClient();
         private string address;
         private SystemUser user;
         private ModelsDriverClient modelDriver;

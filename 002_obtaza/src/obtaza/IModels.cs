@@ -6,7 +6,7 @@ namespace obtaza
 {
     public interface IModels
     {
-        void push(genericModel model);
+        Task push(genericModel model);
         Task<genericModel> pushpull(genericModel model, XmlQualifiedName packageQName = null);
         Task<genericModel> reload(XmlQualifiedName packageQName = null);
         Task<node[]> getNodesByTypesAndOrProperties(XmlQualifiedName[] types, property[] properties, statusType node_status);

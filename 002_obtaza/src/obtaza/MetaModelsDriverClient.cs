@@ -9,7 +9,7 @@ namespace obtaza
 {
     public class MetaModelsDriverClient : IMetaModels
     {
-        private static readonly HttpClient client = new HttpClient();
+        private readonly HttpClient client = new HttpClient();
         private string address;
         private SystemUser user;
 

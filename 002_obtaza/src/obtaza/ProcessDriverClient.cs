@@ -6,6 +6,7 @@ using System.Text;
 using System.Net;
 using System.Xml;
 using System.Collections.Generic;
+using System.Linq;
 using gind_csharp_utils;
 using fr_ixvitor_gind_model;
 
@@ -13,16 +14,14 @@ namespace obtaza
 {
     /// <summary>
     /// Client for the process server's REST routes under "/r-ioga/process" plus the SOAP run
-    /// endpoint. Every call sets the user's headers on one shared HttpClient, so headers from one
-    /// instance apply to any request in flight from another.
+    /// endpoint. Every call sets the user's headers on this instance's own HttpClient.
     /// </summary>
     public class ProcessDriverClient : IProcess
     {
         /// <summary>
-        /// Static and shared by every ProcessDriverClient, so sockets are reused; headers set
-        /// through it are shared as well.
+        /// One per ProcessDriverClient, so the headers set through it are this client's user's only.
         /// </summary>
-        private static readonly HttpClient client = new HttpClient();
+        private readonly HttpClient client = new HttpClient();
         private string address;
         private string websocket_command_service_port;
         private SystemUser user;
@@ -198,9 +197,8 @@ namespace obtaza
             // status, so a failure here does not stop the SOAP call below.
             await client.PostAsync(address + "/r-ioga/process/runASync", content);
 
-            // Each property replaces syncRequest.inputData with a single element, so only the last
-            // property across all inputs ends up in the request. This runs after the REST post
-            // above, so that post never carries input data.
+            // Every property of every input is added to syncRequest.inputData. This runs after the
+            // REST post above, so that post never carries input data.
             if (runRequest.sampledProcess.inputData != null)
             {
                 foreach (sampledProcessInputData input in runRequest.sampledProcess.inputData)
@@ -216,8 +214,8 @@ namespace obtaza
                             XmlElement element = doc.CreateElement(name, "http://www.ixvitor.evremex.fr/DefaultProcess/");
                             element.InnerText = value;
                             doc.AppendChild(element);
-                            syncRequest.inputData = new runSyncInputData();
-                            syncRequest.inputData.Any = new XmlElement[1] { doc.DocumentElement };
+                            syncRequest.inputData = syncRequest.inputData ?? new runSyncInputData();
+                            syncRequest.inputData.Any = (syncRequest.inputData.Any ?? new XmlElement[0]).Append(doc.DocumentElement).ToArray();
                         }
                     }
                 }

@@ -92,11 +92,12 @@ namespace RIOModel
             
             // The base constructor has already tried a direct latitude/longitude read; this reads
             // the nested point instead and overwrites geodata if it succeeds.
-            if(n.geolocation != null && n.geolocation.Length > 0){    
+            if(n?.geolocation != null && n.geolocation.Length > 0){    
                 dynamic geoloc = n.geolocation[0].Item;
-                dynamic pt = geoloc.point;
                 
                 try {
+                    // An item without a nested point throws here and keeps the base geodata.
+                    dynamic pt = geoloc.point;
                     geodata = new GeoPosition
                     {
                         latitude = (decimal)pt.latitude,

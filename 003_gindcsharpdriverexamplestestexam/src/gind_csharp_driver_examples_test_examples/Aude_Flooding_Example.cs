@@ -151,12 +151,15 @@ namespace gind_csharp_driver_examples_test_examples
                                 fr_ixvitor_gind_model.genericModel ap_model = await driver.modelDriver.query(query);
                                 // Takes the first returned node, whichever of the two labels it
                                 // has. An objective with no Concerns target gives an empty result
-                                // here.
-                                fr_ixvitor_gind_model.node potentiality = ap_model.node[0];
+                                // here, and its task keeps no geolocation.
+                                if (ap_model.node != null && ap_model.node.Length > 0)
+                                {
+                                    fr_ixvitor_gind_model.node potentiality = ap_model.node[0];
 
-                                // Copies the geolocation onto the task node inside process_model.
-                                // This happens before deploy, so the deployed process carries it.
-                                task.geolocation = potentiality.geolocation;
+                                    // Copies the geolocation onto the task node inside process_model.
+                                    // This happens before deploy, so the deployed process carries it.
+                                    task.geolocation = potentiality.geolocation;
+                                }
                             }
                         }
                     }
@@ -246,7 +249,7 @@ namespace gind_csharp_driver_examples_test_examples
 
                     // Adds a new situation while the process runs. The node id gets a fresh UUID
                     // so repeated runs never collide.
-                    driver.modelDriver.push(new fr_ixvitor_gind_model.genericModel()
+                    await driver.modelDriver.push(new fr_ixvitor_gind_model.genericModel()
                     {
                         node = new fr_ixvitor_gind_model.node[] {
                         new fr_ixvitor_gind_model.node()
@@ -285,6 +288,7 @@ namespace gind_csharp_driver_examples_test_examples
 
                     myProcessResponseListener.stop();
                     myMonitoringListener.stop(); 
+                    myModelListener.stop();
 
                 } 
                 else
@@ -293,6 +297,7 @@ namespace gind_csharp_driver_examples_test_examples
                 }
             }
 
+            adminUser.getTaskListener().stop();
             Console.WriteLine("Usecase successfull !!!");
    
             return true;

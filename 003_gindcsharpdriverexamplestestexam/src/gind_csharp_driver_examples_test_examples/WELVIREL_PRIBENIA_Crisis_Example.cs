@@ -74,7 +74,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
         Console.WriteLine("\tpush model");
         // The pushed node gets a fresh "node-" UUID id each run, so repeated runs add new Risk_1
         // potentialities rather than updating one.
-        driver.modelDriver.push(new genericModel()
+        await driver.modelDriver.push(new genericModel()
         {
             node = new node[] {
                     new node()
@@ -226,8 +226,8 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
             Console.WriteLine("\texisting exchanges: "+existingExchanges.Length);
             // Wait a monitoringProcessInstanceProgressionEvent to know WE CAN stop to validate test
 
-            //Process
-            while (processIsRunning(myMonitoringListener))
+            //Process (until done, or until the model listener stopped it on an objective change)
+            while (myMonitoringListener.isReady() && processIsRunning(myMonitoringListener))
             {
                 //AppUser refresh and answer to his todo
                 adminUser_tasks = await adminUser.refreshTodoList();
@@ -246,8 +246,8 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
                 Thread.Sleep(500);
             }
 
-            //Final
-            if (myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus == ProcessStatusType.finished)
+            //Final, whatever the status, unless the model listener has already torn the process down
+            if (myMonitoringListener.isReady())
             {
                 Console.WriteLine("\tprocess ended");
                 // delete process
@@ -284,6 +284,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
         bool logout = await adminUser.logout();
 
         adminUser.getTaskListener().stop();
+        myModelListener.stop();
 
         Console.WriteLine("\tuserTask api done");
 
@@ -292,7 +293,7 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
 
     /// <summary>
     /// Side effect: when currentStep equals totalSteps the stored status is forced to finished,
-    /// which both stops the loop and enables cleanup in run.
+    /// which stops the loop.
     /// </summary>
     private bool processIsRunning(MyMonitoringExchangeListener myMonitoringListener)
     {
@@ -303,11 +304,11 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
                 myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus = ProcessStatusType.finished;
             }
         }
-        // If no progression has arrived, the first condition is already true so the null
-        // dereference in the failed check is never reached.
-        if( !(myMonitoringListener.getCurrentProcessProgression() != null 
-            && myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus != ProcessStatusType.notStarted)
-            || myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus == ProcessStatusType.failed )
+        // Running while no progression has arrived, or while it is not started, started or running.
+        if( myMonitoringListener.getCurrentProcessProgression() == null
+            || myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus == ProcessStatusType.notStarted
+            || myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus == ProcessStatusType.processStarted
+            || myMonitoringListener.getCurrentProcessProgression().monitoringInstanceProgression.processStatus == ProcessStatusType.processRunning )
         {
             return true;
         }else
@@ -315,16 +316,16 @@ public class WELVIREL_PRIBENIA_Crisis_Example {
     }
 
     /// <summary>
-    /// Uses a new HttpClient per call; any status other than 200 throws with the response body as
-    /// the message.
+    /// Uses a new HttpClient per call, disposed with its response; any status other than 200
+    /// throws with the response body as the message.
     /// </summary>
     private async Task<toDoResponse> sendTestTODOAt(AppUser user, toDo req)
     {
-        var client = new HttpClient();
+        using var client = new HttpClient();
         req.userId = user.getId();
         Console.WriteLine("send task: " + req.task.taskId + " for user: " + user.getId());
         var content = new StringContent(JSONMarshaller.marshall(req), Encoding.UTF8, "application/json");
-        var httpResponseMessage = await client.PostAsync(user.getTaskListener().callbackAddress, content);
+        using var httpResponseMessage = await client.PostAsync(user.getTaskListener().callbackAddress, content);
         var buffer = await httpResponseMessage.Content.ReadAsStringAsync();
         if (httpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
         {
