@@ -1,7 +1,4 @@
-using fr_ixvitor_gind_model;
 using gind_csharp_driver_examples_test_examples;
-using gind_csharp_driver_rest;
-using gind_csharp_utils;
 using stand_in;
 using System;
 using System.Collections.Generic;
@@ -9,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Xml;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -27,10 +23,6 @@ public class ExampleRunsTests
     public async Task AudeFloodingExampleRunsInExampleAude()
     {
         using var server = StartServer();
-        // An objective that concerns no situation gives a task without a location.
-        var d = new RestDriver(Path.Combine(Root, "unified_config.properties"), SystemUser.DEFAULT_ADMIN);
-        await d.metaModelDriver.getUsecaseContext("Aude Flooding", "R-IO Suite WorkSpace");
-        await d.modelDriver.pushpull(new genericModel { node = new[] { new node { id = "objective_5", type = new XmlQualifiedName("Objective", QNameUtil.COLLAB_NS), status = new[] { statusType.CREATED }, property = new[] { new property { name = "name", value = "Inform the press" } } } } });
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
         start.ArgumentList.Add("aude");

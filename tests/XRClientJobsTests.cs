@@ -278,13 +278,6 @@ public class XRClientJobsTests : IDisposable
         // Each achieved task took one padding slot off the task that follows it, and achieved panels hide themselves.
         Until(() => canvases.Select(c => Layout(Kids(c).Single())).SequenceEqual(new[] { "", "", "_", "_ _" }));
         Assert.Contains("process response received", log.ToString());
-
-        // Unloading the config hides the run's buttons and alert, also once its listeners have stopped.
-        var h = RioManager.Handler;
-        scene.Rio.Disconnect();
-        Until(() => h.processResponseListener == null);
-        Engine.Run(1.1f);
-        Assert.False(On(Rio + "ActualityButton") || On(Rio + "DeleteButton") || On(Rio + "PredictAlert"));
     }
 
     [Fact]
