@@ -1,4 +1,4 @@
-// Issue 6, jobs 17-19: navigation, view helpers and multi-user, through the scene and the commands of example/.
+// Navigation, view helpers and multi-user, through the scene and the commands of example/.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 5, jobs 11-16: the XR client's jobs through the scene and the commands of example/, against the server stand-in.
+// The XR client's jobs through the scene and the commands of example/, against the server stand-in.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
