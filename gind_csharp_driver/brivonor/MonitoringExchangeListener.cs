@@ -63,9 +63,9 @@ namespace brivonor
 
 
             //Start in a thread
-            Thread gttMPIPE = new Thread(
+            Thread thread = new Thread(
                 new ThreadStart(this.run));
-            gttMPIPE.Start();
+            thread.Start();
 
         }
 

@@ -246,11 +246,11 @@ namespace gind_csharp_driver_rest
             };
 
             XmlElement response = await SOAPSender.send(XMLMarshaller.marshall<Subscribe>(s).Replace(callbackAddress, "<ns40:value xmlns:ns40=\"http://www.w3.org/2005/08/addressing\">" + callbackAddress + "</ns40:value>"), governanceAdd, "http://www.ixvitor.gind.fr/wsn/service/WsnProducer/Subscribe", null);
-            String subscribeReference = XMLMarshaller.unmarshall<SubscribeResponse>(response.OuterXml.ToString()).SubscriptionReference.Address.Value;
+            String subscribeReference = XMLMarshaller.unmarshall<SubscribeResponse>(response.OuterXml).SubscriptionReference.Address.Value;
             if (subscribeReference == null)
             {
                 //Take the reference that starts with the callback address
-                string responseXml = response.OuterXml.ToString();
+                string responseXml = response.OuterXml;
                 Regex referenceRegex = new Regex(Regex.Escape(callbackAddress) + "([^<]*)<");
                 Match referenceMatch = referenceRegex.Match(responseXml);
                 if (referenceMatch.Success)

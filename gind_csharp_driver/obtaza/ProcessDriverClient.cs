@@ -94,14 +94,14 @@ namespace obtaza
                 inputDataJson["satisfactionProperties"] = satisfactionSpecificProperties;
             }
 
-            JObject url = new JObject();
+            JObject request = new JObject();
             // Both fields are JSON text embedded as strings inside the outer object, so the server
             // receives double-encoded JSON, e.g. "specificInputData":
             // "{\"satisfactionProperties\": []}".
-            url["processGeneratorInstance"] = JSONMarshaller.marshall(strategy.getProcessGeneratorInstance());
-            url["specificInputData"] = inputDataJson.ToString();
+            request["processGeneratorInstance"] = JSONMarshaller.marshall(strategy.getProcessGeneratorInstance());
+            request["specificInputData"] = inputDataJson.ToString();
             HTTPClientUtil.setHTTPHeader(client, user);
-            StringContent content = new StringContent(url.ToString(), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/r-ioga/processDeduction/deduceProcess", content);
             string responseString = await response.Content.ReadAsStringAsync();
             // Any status other than 200, including other 2xx codes, is turned into an exception
@@ -173,8 +173,6 @@ namespace obtaza
         /// </summary>
         public async System.Threading.Tasks.Task<String> runASync(RunProcessRequest runRequest, String callbackAddress)
         {
-            String result;
-
             // CHECK TO PROVIDE AN ENDPOINT ADDRESS OR DEPLOY A NEW PROCESS SERVICE
             String endpointAddress = runRequest.endpointAddress;
             if (endpointAddress == null)
@@ -229,7 +227,7 @@ namespace obtaza
             var customheader = new Dictionary<XmlQualifiedName, string>()
             {
                 { new XmlQualifiedName("websocketCommandSOAPEndpoint", "http://fr.ixvitor.evremex/"), "http://" + baseAddressUri.Host + ":" + websocket_command_service_port + "/websocketCommandService" },
-                { new XmlQualifiedName("currentUser", "http://fr.ixvitor.evremex/"), "{ \"user\": " + JSONMarshaller.marshall(node).ToString() +"}" },
+                { new XmlQualifiedName("currentUser", "http://fr.ixvitor.evremex/"), "{ \"user\": " + JSONMarshaller.marshall(node) +"}" },
                 { new XmlQualifiedName("withoutThread", "http://fr.ixvitor.evremex/"), "false" },
                 { new XmlQualifiedName("activateMonitoring", "http://fr.ixvitor.evremex/"), "true" },
                 { new XmlQualifiedName("onlyCurrentUser", "http://fr.ixvitor.evremex/"), runRequest.requestHeaderContext.onlyCurrentUser.ToString() }
@@ -237,8 +235,7 @@ namespace obtaza
             // The SOAP body is the same asyncRequest object, now holding the input data set above;
             // the custom headers carry the user node as {"user": ...} JSON.
             XmlElement response = await SOAPSender.send(XMLMarshaller.marshall(asyncRequest), endpointAddress, "http://www.ixvitor.evremex.fr/DefaultProcess/runASync", customheader);
-            result = XMLMarshaller.unmarshall<runASyncResponse>(response.OuterXml.ToString()).instanceId;
-            return result;
+            return XMLMarshaller.unmarshall<runASyncResponse>(response.OuterXml).instanceId;
         }
 
         /// <summary>
@@ -263,10 +260,10 @@ namespace obtaza
         public async System.Threading.Tasks.Task<Boolean> subscribeExchangesByInstance(String processInstanceId, String callbackAddress)
         {
             HTTPClientUtil.setHTTPHeader(client, user);
-            var url = new JObject();
-            url.Add("processInstanceId", processInstanceId);
-            url.Add("callbackAddress", callbackAddress);
-            StringContent content = new StringContent(url.ToString(), Encoding.UTF8, "application/json");
+            var request = new JObject();
+            request.Add("processInstanceId", processInstanceId);
+            request.Add("callbackAddress", callbackAddress);
+            StringContent content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
             // This route keeps a trailing slash, unlike the other process routes.
             HttpResponseMessage response = await client.PostAsync(address + "/r-ioga/process/subscribeExchangesByInstance/", content);
             string responseString = await response.Content.ReadAsStringAsync();
@@ -329,7 +326,7 @@ namespace obtaza
             {
                 throw new Exception(response.StatusCode + ": " + responseString);
             }
-            deleteResponse deleteResposne = JSONMarshaller.unmarshall<deleteResponse>(responseString);
+            deleteResponse deleteResponse = JSONMarshaller.unmarshall<deleteResponse>(responseString);
             return true;
         }
 

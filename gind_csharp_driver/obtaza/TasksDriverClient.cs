@@ -29,9 +29,9 @@ namespace obtaza
 
         public async System.Threading.Tasks.Task<getTasksResponseTaskWithStatus[]> getTodoList(user user)
         {
-            getTasks stc = new getTasks() { userId = user.userId };
+            getTasks request = new getTasks() { userId = user.userId };
             HTTPClientUtil.setHTTPHeader(client, this.user);
-            StringContent content = new StringContent(JSONMarshaller.marshall(stc), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JSONMarshaller.marshall(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/connector/todolist/getTasks", content);
             string responseString = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
@@ -43,9 +43,9 @@ namespace obtaza
 
         public async System.Threading.Tasks.Task<bool> updateTask(task task, string userId, StatusType2 statusTask)
         {
-            updateTask stc = new updateTask() { task = task, userId = userId, status = statusTask };
+            updateTask request = new updateTask() { task = task, userId = userId, status = statusTask };
             HTTPClientUtil.setHTTPHeader(client, this.user);
-            StringContent content = new StringContent(JSONMarshaller.marshall(stc), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JSONMarshaller.marshall(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/connector/todolist/updateTask", content);
             string responseString = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)

@@ -32,17 +32,17 @@ namespace obtaza
 
         public async System.Threading.Tasks.Task<user[]> getUsers()
         {
-            getUsers stc = new getUsers();
+            getUsers request = new getUsers();
             HTTPClientUtil.setHTTPHeader(client, user);
-            StringContent content = new StringContent(JSONMarshaller.marshall(stc), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JSONMarshaller.marshall(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/connector/todolist/getUsers", content);
             string responseString = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 throw new Exception(response.StatusCode + ": " + responseString);
             }
-            getUsersResponse concidencesTWWithIdentifierResponse = JSONMarshaller.unmarshall<getUsersResponse>(responseString);
-            return concidencesTWWithIdentifierResponse.user;
+            getUsersResponse usersResponse = JSONMarshaller.unmarshall<getUsersResponse>(responseString);
+            return usersResponse.user;
         }
 
         /// <summary>
@@ -51,11 +51,11 @@ namespace obtaza
         /// </summary>
         public async System.Threading.Tasks.Task<Boolean> login(user user, String callbackAddress)
         {
-            login stc = new login();
-            stc.userId = user.userId;
-            stc.callbackAddress = callbackAddress;
+            login request = new login();
+            request.userId = user.userId;
+            request.callbackAddress = callbackAddress;
             HTTPClientUtil.setHTTPHeader(client, this.user);
-            StringContent content = new StringContent(JSONMarshaller.marshall(stc), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JSONMarshaller.marshall(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/connector/todolist/login", content);
             string responseString = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
@@ -74,10 +74,10 @@ namespace obtaza
         /// </summary>
         public async System.Threading.Tasks.Task<Boolean> logout(user user)
         {
-            logout stc = new logout();
-            stc.userId = user.userId;
+            logout request = new logout();
+            request.userId = user.userId;
             HTTPClientUtil.setHTTPHeader(client, this.user);
-            StringContent content = new StringContent(JSONMarshaller.marshall(stc), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JSONMarshaller.marshall(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(address + "/connector/todolist/logout", content);
             string responseString = await response.Content.ReadAsStringAsync();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
