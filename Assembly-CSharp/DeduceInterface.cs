@@ -22,8 +22,8 @@ public class DeduceInterface : MonoBehaviour
     {
         // Clears the panels of any earlier deduction before the callback builds new ones.
         Reset();
-        RioManager.Handler.DeduceActions(objectives, (deduceMode, process)=> {
-            model = deduceMode;
+        RioManager.Handler.DeduceActions(objectives, (deducedModel, process)=> {
+            model = deducedModel;
             GenerateModel();
 
             Finished?.Invoke();
@@ -147,11 +147,10 @@ public class DeduceInterface : MonoBehaviour
     void SpawnTask(node taskNode, UI_TaskColumn targetColumn, string sourceID)
     {
         UI_Task ui_task = Instantiate(prefabTask, targetColumn.transform);
-        UI_Task myuitask = ui_task.GetComponent<UI_Task>();
-        myuitask.SetNode(taskNode, sourceID);
-        allSpawnedTasks.Add(myuitask);
+        ui_task.SetNode(taskNode, sourceID);
+        allSpawnedTasks.Add(ui_task);
         targetColumn.AddTask(ui_task);
         // Numbered from 1 in spawn order, matching the list count right after the add.
-        myuitask.spawnNumber = allSpawnedTasks.Count;
+        ui_task.spawnNumber = allSpawnedTasks.Count;
     }
 }

@@ -37,13 +37,13 @@ public class DeduceMapInterface : MonoBehaviour
         // Canvases are parented to the map so their local positions line up with map coordinates.
         root = RioManager.Config.map.transform;//Sorry for lazyness
         Reset();
-        RioManager.Handler.DeduceActions(objectives, (deduceMode, ptasks) =>
+        RioManager.Handler.DeduceActions(objectives, (deducedModel, ptasks) =>
         {
             tasks = ptasks;
-            edges = deduceMode.edge;
+            edges = deducedModel.edge;
             GenerateModel();
 
-            Finished?.Invoke(deduceMode);
+            Finished?.Invoke(deducedModel);
         });
     }
 
@@ -85,7 +85,7 @@ public class DeduceMapInterface : MonoBehaviour
     void GenerateModel()
     {
         // Only "then" edges are laid out, and they are consumed as their depth becomes known.
-        List<edge> edgess = new List<edge>(edges.Where(x => x.mode == RelationModeType.then));
+        List<edge> thenEdges = new List<edge>(edges.Where(x => x.mode == RelationModeType.then));
 
         //We need to sort children into the same canvas but different columns depending on oh depend their order
         nodes = new List<DepthNode>();
@@ -93,16 +93,16 @@ public class DeduceMapInterface : MonoBehaviour
 
         // Repeats passes until no edge is left or a pass resolves none; edges whose source never
         // gets a depth are dropped.
-        while (edgess.Count > 0)
+        while (thenEdges.Count > 0)
         {
-            int countBefore = edgess.Count;
+            int countBefore = thenEdges.Count;
             //Search for origins
-            for (int e = 0; e < edgess.Count; e++)
+            for (int e = 0; e < thenEdges.Count; e++)
             {
                 //find element with only origin
                 int depth = -1;
                 
-                edge tmp = edgess[e];
+                edge tmp = thenEdges[e];
                 //Nothing can be before StartNode
                 if (tmp.mode == RelationModeType.then)
                 {
@@ -134,20 +134,20 @@ public class DeduceMapInterface : MonoBehaviour
                             depth = depth,
                         });
                         Debug.Log(depth +" - "+ tmp.target);
-                        edgess.RemoveAt(e); //All right, delete, forgot this container    
+                        thenEdges.RemoveAt(e); //All right, delete, forgot this container    
                         e--;
                     }
                     else
                     {
                         //Not a task, what he is ? (a join or something else)
-                        edgess.RemoveAt(e); //All right, delete, forgot this container    
+                        thenEdges.RemoveAt(e); //All right, delete, forgot this container    
                         e--;
                     }
                 }
             }
             // A pass with no removals cannot make progress, so stopping here avoids an endless
             // loop.
-            if (edgess.Count == countBefore)
+            if (thenEdges.Count == countBefore)
                 break;
         }
 
@@ -243,12 +243,11 @@ public class DeduceMapInterface : MonoBehaviour
     void SpawnTask(DepthNode taskNode, UI_TaskColumn targetColumn)
     {
         UI_Task ui_task = Instantiate(prefabTask, targetColumn.transform);
-        UI_Task myuitask = ui_task.GetComponent<UI_Task>();
-        myuitask.SetNode(FindNodeById(taskNode.target), taskNode.source);
-        allSpawnedTasks.Add(myuitask);
+        ui_task.SetNode(FindNodeById(taskNode.target), taskNode.source);
+        allSpawnedTasks.Add(ui_task);
         // Padding slots are added above the task so its row matches its depth.
         targetColumn.AddTaskWithDepth(ui_task, taskNode.depth);
-        myuitask.spawnNumber = allSpawnedTasks.Count;
+        ui_task.spawnNumber = allSpawnedTasks.Count;
     }
 
     /// <summary>

@@ -90,10 +90,10 @@ public class LocalModelListener : ModelListener
                         // Only the first report is read, and it is cast to the analytic type; any
                         // other type throws.
                         var report = detectResponse.detectionReports[0];
-                        var withOption = (AnalyticDetectionReportType) report.Item;
-                        Debug.Log("divergenceIndice = " + withOption.divergenceIndice);
+                        var analyticDetectionReport = (AnalyticDetectionReportType) report.Item;
+                        Debug.Log("divergenceIndice = " + analyticDetectionReport.divergenceIndice);
                         // A divergence index below 1.0 cancels the run and stops both listeners.
-                        if(withOption.divergenceIndice < 1.0) {
+                        if(analyticDetectionReport.divergenceIndice < 1.0) {
                             //cancel process && stop listeners
                             var answer = await driver.processDriver.cancel(processInstanceId);
                             myProcessResponseListener.stop();

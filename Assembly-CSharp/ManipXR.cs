@@ -80,10 +80,10 @@ public class ManipXR : MonoBehaviour
 
                 // The pivot is the midpoint of the hands, held at the map's height so scaling does
                 // not shift the map up or down.
-                Vector3 residual = (rightHand.position + leftHand.position) / 2;
-                residual.y = map.position.y;
+                Vector3 pivot = (rightHand.position + leftHand.position) / 2;
+                pivot.y = map.position.y;
                     
-                ScaleAround(map.gameObject, residual, newScale);
+                ScaleAround(map.gameObject, pivot, newScale);
             }
 
             _oldDistance = _currentDistance;
@@ -158,14 +158,13 @@ public class ManipXR : MonoBehaviour
     private void ScaleAround(GameObject target, Vector3 pivot, Vector3 newScale)
     {
         Vector3 targetPos = target.transform.position;
-        Vector3 pivotPos = pivot;
  
-        Vector3 pivotDelta = targetPos - pivotPos;
+        Vector3 pivotDelta = targetPos - pivot;
         // Divides by the current x scale, so a map scaled to zero would give an infinite factor.
         float scaleFactor = newScale.x / target.transform.localScale.x;
-        Vector3 fuckingScale = pivotPos + pivotDelta * scaleFactor;
+        Vector3 newPosition = pivot + pivotDelta * scaleFactor;
  
         target.transform.localScale = newScale;
-        target.transform.position = fuckingScale;
+        target.transform.position = newPosition;
     }
 }

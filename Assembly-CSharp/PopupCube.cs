@@ -4,10 +4,10 @@ public class PopupCube : MonoBehaviour
 {
     public Transform attach;
     public DisplayPopup target;
-    public void Configure(DisplayPopup popup)
+    public void Configure(DisplayPopup display)
     {
-        target = popup;
-        attach = popup.transform;
+        target = display;
+        attach = display.transform;
         // The popup is placed one unit above the hovered object, and keeps facing the main camera
         // each frame.
         transform.position = attach.transform.position + new Vector3(0, 1, 0);

@@ -101,12 +101,12 @@ public class RioHandler
     }
     public void GetPotentialities(Action<RIOModel.Potentiality[]> Callback)
     {
-        var c = geo_model.node.Where(n => n.type.Name == "Potentiality" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
-        UnityEngine.Debug.Log("Potentiality: " + c.Length);
-        RIOModel.Potentiality[] res = new RIOModel.Potentiality[c.Length];
-        for (int i = 0; i < c.Length; i++)
+        var potentialities = geo_model.node.Where(n => n.type.Name == "Potentiality" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
+        UnityEngine.Debug.Log("Potentiality: " + potentialities.Length);
+        RIOModel.Potentiality[] res = new RIOModel.Potentiality[potentialities.Length];
+        for (int i = 0; i < potentialities.Length; i++)
         {
-            res[i] = new RIOModel.Potentiality(c[i]);
+            res[i] = new RIOModel.Potentiality(potentialities[i]);
         }
         Callback?.Invoke(res);
     }
@@ -127,12 +127,12 @@ public class RioHandler
     }
     public void GetActuality(Action<RIOModel.Actuality[]> Callback)
     {
-        var c = geo_model.node.Where(n => n.type.Name == "Actuality" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
-        UnityEngine.Debug.Log("Actuality: " + c.Length);
-        RIOModel.Actuality[] res = new RIOModel.Actuality[c.Length];
-        for (int i = 0; i < c.Length; i++)
+        var actualities = geo_model.node.Where(n => n.type.Name == "Actuality" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
+        UnityEngine.Debug.Log("Actuality: " + actualities.Length);
+        RIOModel.Actuality[] res = new RIOModel.Actuality[actualities.Length];
+        for (int i = 0; i < actualities.Length; i++)
         {
-            res[i] = new RIOModel.Actuality(c[i]);
+            res[i] = new RIOModel.Actuality(actualities[i]);
         }
         Callback?.Invoke(res);
     }
@@ -141,33 +141,33 @@ public class RioHandler
         // Asks the server each call and filters on CREATED on the server side.
         node[] nodes = await driver.modelDriver.getNodesByTypesAndOrProperties(new XmlQualifiedName[] { new XmlQualifiedName("Objective", "http://fr.ixvitor.gind/collaborative-model") }, null, statusType.CREATED);
         UnityEngine.Debug.Log("Objective: " + nodes.Length);
-        RIOModel.Objective[] actualities = new RIOModel.Objective[nodes.Length];
+        RIOModel.Objective[] objectives = new RIOModel.Objective[nodes.Length];
         for (int i = 0; i < nodes.Length; i++)
         {
-            actualities[i] = new RIOModel.Objective(nodes[i]);
+            objectives[i] = new RIOModel.Objective(nodes[i]);
         }
-        Callback?.Invoke(actualities);
+        Callback?.Invoke(objectives);
     }
 
     public void GetCommunity(Action<RIOModel.Community[]> Callback)
     {
-        var c = geo_model.node.Where(n => n.type.Name == "Community" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
-        UnityEngine.Debug.Log("Community: " + c.Length);
-        RIOModel.Community[] res = new RIOModel.Community[c.Length];
-        for (int i = 0; i < c.Length; i++)
+        var communities = geo_model.node.Where(n => n.type.Name == "Community" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
+        UnityEngine.Debug.Log("Community: " + communities.Length);
+        RIOModel.Community[] res = new RIOModel.Community[communities.Length];
+        for (int i = 0; i < communities.Length; i++)
         {
-            res[i] = new RIOModel.Community(c[i]);
+            res[i] = new RIOModel.Community(communities[i]);
         }
         Callback?.Invoke(res);
     }
     public void GetGood(Action<RIOModel.Good[]> Callback)
     {
-        var c = geo_model.node.Where(n => n.type.Name == "Good" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
-        UnityEngine.Debug.Log("Good: " + c.Length);
-        RIOModel.Good[] res = new RIOModel.Good[c.Length];
-        for (int i = 0; i < c.Length; i++)
+        var goods = geo_model.node.Where(n => n.type.Name == "Good" && n.status.Length > 0 && n.status[0] == statusType.CREATED).ToArray();
+        UnityEngine.Debug.Log("Good: " + goods.Length);
+        RIOModel.Good[] res = new RIOModel.Good[goods.Length];
+        for (int i = 0; i < goods.Length; i++)
         {
-            res[i] = new RIOModel.Good(c[i]);
+            res[i] = new RIOModel.Good(goods[i]);
         }
         Callback?.Invoke(res);
     }

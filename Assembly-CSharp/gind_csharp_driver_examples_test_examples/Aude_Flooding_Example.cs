@@ -407,10 +407,10 @@ namespace gind_csharp_driver_examples_test_examples
                         id = added_node.id.Substring(added_node.id.LastIndexOf("##") + "##".Length);
                     }
 
-                    fr_ixvitor_gind_model.node potentiality = await driver.modelDriver.getNodeById(id);
+                    fr_ixvitor_gind_model.node existingNode = await driver.modelDriver.getNodeById(id);
                     // Only Actuality nodes trigger detection. Additions of other types are
                     // ignored.
-                    if (potentiality.type == new XmlQualifiedName("Actuality",
+                    if (existingNode.type == new XmlQualifiedName("Actuality",
                         "http://fr.ixvitor.gind/collaborative-model"))
                     {
 
